@@ -1,0 +1,8 @@
+namespace BusinessLayer.DiffModel
+{
+    public enum AppVFormatVersion
+    {
+        AppV50,
+        AppV51
+    }
+}

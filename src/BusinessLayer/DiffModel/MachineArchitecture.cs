@@ -1,0 +1,8 @@
+namespace BusinessLayer.DiffModel
+{
+    public enum MachineArchitecture
+    {
+        x86,
+        x64
+    }
+}

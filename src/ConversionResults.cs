@@ -1,0 +1,7 @@
+namespace AppV5Builder
+{
+    public enum ConversionResults
+    {
+        NoErrors
+    }
+}

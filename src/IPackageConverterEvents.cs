@@ -1,0 +1,9 @@
+using System;
+
+namespace AppV5Builder
+{
+    public interface IPackageConverterEvents
+    {
+        event EventHandler<ConversionProgressEventArgs> ConversionProgressChanged;
+    }
+}

@@ -1,0 +1,7 @@
+namespace PACE.Common.Logging
+{
+    public enum LogLevel
+    {
+        Error
+    }
+}
