@@ -134,7 +134,7 @@ namespace AppV5Builder
         private void InitExtensionName(string registeredApp, ApplicationCapabilitiesExtension appCapExt)
         {            
             string hkcrPath = "HKEY_LOCAL_MACHINE\\" + registeredApp;
-            string hkusPath = "HKEY_USERS\\" + registeredApp;
+            string hkusPath = "HKEY_CURRENT_USER\\" + registeredApp;
             string wowHkcrPath = GetWow64Path(hkcrPath);
             string wowHkusPath = GetWow64Path(hkusPath);
 
@@ -179,9 +179,9 @@ namespace AppV5Builder
             Dictionary<string, ProgrammaticIdentifier> mimes = new Dictionary<string, ProgrammaticIdentifier>();
             Dictionary<string, ProgrammaticIdentifier> urls = new Dictionary<string, ProgrammaticIdentifier>();
             string hkcrPath = "HKEY_LOCAL_MACHINE\\" + registeredApp;
-            string hkusPath = "HKEY_USERS\\" + registeredApp;
+            string hkusPath = "HKEY_CURRENT_USER\\" + registeredApp;
             
-            // The machine root is processed before HKEY_USERS, so user entries overwrite machine
+            // The machine root is processed before HKEY_CURRENT_USER, so user entries overwrite machine
             // entries with the same name. The same order also lets the user ApplicationName and
             // description win.
             ProcessCapabilitiesForTheRoot(hkcrPath, appCap, ftas, mimes, urls);

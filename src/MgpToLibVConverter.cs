@@ -170,12 +170,13 @@ namespace AppV5Builder
 
             Console.Write("Enter directory to create package files to: ");
 
-            // When the destination is empty, the package is closed and LibV is disposed, but
-            // execution still continues into the save block below.
+            // When the destination is empty, the package is closed, LibV is disposed and nothing
+            // is saved.
             if (string.IsNullOrEmpty(DestinationPackagePath))
             {
                 package.Close();
                 LibV.Dispose();
+                throw new ArgumentException("No destination folder was given", "DestinationPackagePath");
             }
             try
             {
@@ -232,7 +233,7 @@ namespace AppV5Builder
 
             if (File.Exists(Path.Combine(DestinationPackagePath, packageName + ".appv")))
             {
-                package.Sources.PackageFile.FileName = GetIncrementalFileName(package.Sources.PackageFile.OriginalPath, packageName);
+                package.Sources.PackageFile.FileName = GetIncrementalFileName(Path.Combine(DestinationPackagePath, packageName + ".appv"), packageName);
             }
         }
 

@@ -115,7 +115,11 @@ namespace AppV5Builder.Tests
             Exception error = Assert.Throws<Exception>(() => Convert(diff));
 
             Assert.Equal("Failed to build the App-V package", error.Message);
-            Assert.ThrowsAny<Exception>(() => new MgpToLibVConverter(Capture(), string.Empty).ConvertPackage());
+            List<string> steps = new List<string>();
+            MgpToLibVConverter converter = new MgpToLibVConverter(Capture(), string.Empty);
+            converter.ConversionProgressChanged += (sender, e) => steps.Add(e.ConversionStep);
+            Assert.Throws<ArgumentException>(() => converter.ConvertPackage());
+            Assert.DoesNotContain("Saving package", steps);
         }
 
         [Fact]
@@ -123,7 +127,8 @@ namespace AppV5Builder.Tests
         {
             DiffFile diff = Capture();
             Set(diff, @"HKEY_CURRENT_USER\SOFTWARE\RegisteredApplications", "App", @"SOFTWARE\User\Capabilities");
-            Set(diff, Hklm + @"User\Capabilities\FileAssociations", ".adoc", "App.Doc");
+            Set(diff, @"HKEY_CURRENT_USER\SOFTWARE\User\Capabilities", "ApplicationName", "User App");
+            Set(diff, @"HKEY_CURRENT_USER\SOFTWARE\User\Capabilities\FileAssociations", ".adoc", "App.Doc");
             Set(diff, Hklm + @"Wow6432Node\RegisteredApplications", "App", @"SOFTWARE\User\Capabilities");
             Set(diff, Hklm + @"Wow6432Node\User\Capabilities\FileAssociations", ".wdoc", "App.Doc");
             Set(diff, Hklm + "RegisteredApplications", "Other", @"SOFTWARE\Other\Capabilities");
@@ -132,6 +137,8 @@ namespace AppV5Builder.Tests
             List<ApplicationCapabilitiesExtension> extensions = Convert(diff).IntegrationSubsystems.ApplicationCapabilitiesSubsystem;
 
             Assert.Equal(new[] { @"SOFTWARE\User\Capabilities", @"SOFTWARE\Other\Capabilities" }, extensions.Select(e => e.ApplicationRegistration.RegistryPath));
+            Assert.Equal("User App", extensions[0].ApplicationRegistration.ProgId.Name);
+            Assert.Equal(".adoc", Assert.Single(extensions[0].Configuration.FileAssociations).Extension);
             Assert.Equal(".wdoc", Assert.Single(extensions[0].ConfigurationWow64.FileAssociations).Extension);
             Assert.Null(extensions[1].Configuration);
             diff.Architecture = MachineArchitecture.x86;
