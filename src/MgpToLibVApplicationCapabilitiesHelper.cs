@@ -16,14 +16,14 @@ namespace AppV5Builder
     /// </summary>
     class MgpToLibVApplicationCapabilitiesHelper
     {
-        readonly TRegistry regestry;
+        readonly TRegistry registry;
         readonly List<ProgrammaticIdentifier> progIds;
         readonly Gridmetric.LibV.AppVPackage package;
         readonly MachineArchitecture architecture;
 
         public MgpToLibVApplicationCapabilitiesHelper(DiffFile diffFile, List<ProgrammaticIdentifier> progIds, Gridmetric.LibV.AppVPackage package)
         {
-            regestry = diffFile.Registry;
+            registry = diffFile.Registry;
             this.progIds = progIds;
             this.package = package;
             architecture = diffFile.Architecture;
@@ -48,7 +48,7 @@ namespace AppV5Builder
         {
             Dictionary<string, string> result = new Dictionary<string, string>();
             TRegKey regApps, regUserApps;
-            if (regestry.TryGetKey(machineRoot, out regApps))
+            if (registry.TryGetKey(machineRoot, out regApps))
             {
                 if (regApps.Values != null)
                     foreach (TRegValue va in regApps.Values)
@@ -59,7 +59,7 @@ namespace AppV5Builder
                     }                    
             }
 
-            if (regestry.TryGetKey(userRoot, out regUserApps))
+            if (registry.TryGetKey(userRoot, out regUserApps))
             {
                 if (regUserApps.Values != null)
                     foreach (TRegValue ua in regUserApps.Values)
@@ -96,8 +96,7 @@ namespace AppV5Builder
                 if (regedWowApps != null && architecture == MachineArchitecture.x64 && regedWowApps.ContainsKey(regedApp.Key))
                 {
                     string appPath = CheckWowRegisteredApps(regedWowApps[regedApp.Key]);
-                    var wowapc = GetApplicationCapabilities(appPath);
-                    appCapExt.ConfigurationWow64 = wowapc;
+                    appCapExt.ConfigurationWow64 = GetApplicationCapabilities(appPath);
                 }
                 result.Add(appCapExt);
             }
@@ -114,12 +113,12 @@ namespace AppV5Builder
             string result = registeredApp;
             string original = GetWow64Path(result);
             TRegKey wowCapabilities;
-            if (regestry.TryGetKey("HKEY_LOCAL_MACHINE\\" + original, out wowCapabilities))
+            if (registry.TryGetKey("HKEY_LOCAL_MACHINE\\" + original, out wowCapabilities))
             {
                 result = original;
             }
 
-            if (regestry.TryGetKey("HKEY_CURRENT_USER\\" + original, out wowCapabilities))
+            if (registry.TryGetKey("HKEY_CURRENT_USER\\" + original, out wowCapabilities))
             {
                 result = original;
             }
@@ -133,16 +132,16 @@ namespace AppV5Builder
         /// </summary>
         private void InitExtensionName(string registeredApp, ApplicationCapabilitiesExtension appCapExt)
         {            
-            string hkcrPath = "HKEY_LOCAL_MACHINE\\" + registeredApp;
-            string hkusPath = "HKEY_CURRENT_USER\\" + registeredApp;
-            string wowHkcrPath = GetWow64Path(hkcrPath);
-            string wowHkusPath = GetWow64Path(hkusPath);
+            string hklmPath = "HKEY_LOCAL_MACHINE\\" + registeredApp;
+            string hkcuPath = "HKEY_CURRENT_USER\\" + registeredApp;
+            string wowHklmPath = GetWow64Path(hklmPath);
+            string wowHkcuPath = GetWow64Path(hkcuPath);
 
             TRegKey capabilities;
-            if (regestry.TryGetKey(hkusPath, out capabilities) ||
-                regestry.TryGetKey(hkcrPath, out capabilities) ||
-                regestry.TryGetKey(wowHkusPath, out capabilities) ||
-                regestry.TryGetKey(wowHkcrPath, out capabilities)
+            if (registry.TryGetKey(hkcuPath, out capabilities) ||
+                registry.TryGetKey(hklmPath, out capabilities) ||
+                registry.TryGetKey(wowHkcuPath, out capabilities) ||
+                registry.TryGetKey(wowHklmPath, out capabilities)
                 )
             {
                 TRegValue regVal;
@@ -178,14 +177,14 @@ namespace AppV5Builder
             Dictionary<string, ProgrammaticIdentifier> ftas = new Dictionary<string, ProgrammaticIdentifier>();
             Dictionary<string, ProgrammaticIdentifier> mimes = new Dictionary<string, ProgrammaticIdentifier>();
             Dictionary<string, ProgrammaticIdentifier> urls = new Dictionary<string, ProgrammaticIdentifier>();
-            string hkcrPath = "HKEY_LOCAL_MACHINE\\" + registeredApp;
-            string hkusPath = "HKEY_CURRENT_USER\\" + registeredApp;
+            string hklmPath = "HKEY_LOCAL_MACHINE\\" + registeredApp;
+            string hkcuPath = "HKEY_CURRENT_USER\\" + registeredApp;
             
             // The machine root is processed before HKEY_CURRENT_USER, so user entries overwrite machine
             // entries with the same name. The same order also lets the user ApplicationName and
             // description win.
-            ProcessCapabilitiesForTheRoot(hkcrPath, appCap, ftas, mimes, urls);
-            ProcessCapabilitiesForTheRoot(hkusPath, appCap, ftas, mimes, urls);
+            ProcessCapabilitiesForTheRoot(hklmPath, appCap, ftas, mimes, urls);
+            ProcessCapabilitiesForTheRoot(hkcuPath, appCap, ftas, mimes, urls);
             foreach (var fta in ftas)
             {
                 appCap.FileAssociations.Add(new FileAssociationMapping(package){Extension = fta.Key, ProgId = fta.Value});
@@ -211,7 +210,7 @@ namespace AppV5Builder
             Dictionary<string, ProgrammaticIdentifier> ftas, Dictionary<string, ProgrammaticIdentifier> mimes, Dictionary<string, ProgrammaticIdentifier> urls)
         {
             TRegKey capabilities;
-            if (regestry.TryGetKey(key, out capabilities))
+            if (registry.TryGetKey(key, out capabilities))
             {
                 InitAppCapabilities(appCap, capabilities);
                 GetAssociations("FileAssociations", capabilities, ftas);
@@ -239,26 +238,26 @@ namespace AppV5Builder
         /// </summary>
         private void GetAssociations(string associationKeyName, TRegKey capabilities, Dictionary<string, ProgrammaticIdentifier>  associations)
         {
-            TRegKey ftasRegKey;
-            if (!capabilities.TryGetSubKey(associationKeyName, out ftasRegKey))
+            TRegKey associationsKey;
+            if (!capabilities.TryGetSubKey(associationKeyName, out associationsKey))
             {
                 return;
             }
-            foreach (var fta in ftasRegKey.Values)
+            foreach (var association in associationsKey.Values)
             {                
                 // ProgID names are matched case-insensitively, and the first match wins when names
                 // repeat.
-                ProgrammaticIdentifier progId = progIds.FirstOrDefault(pid=>pid.Name.Equals(fta.Text, System.StringComparison.InvariantCultureIgnoreCase));
+                ProgrammaticIdentifier progId = progIds.FirstOrDefault(pid=>pid.Name.Equals(association.Text, System.StringComparison.InvariantCultureIgnoreCase));
                 if(progId != null)
                 {
                     package.IntegrationSubsystems.FileTypeAssociationsSubsystem.Internal.Add(progId);
-                    if (!associations.ContainsKey(fta.Name))
+                    if (!associations.ContainsKey(association.Name))
                     {
-                        associations.Add(fta.Name, progId);
+                        associations.Add(association.Name, progId);
                     }
                     else
                     {
-                        associations[fta.Name] = progId;
+                        associations[association.Name] = progId;
                     }
                 }
             }            
