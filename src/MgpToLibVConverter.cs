@@ -69,12 +69,12 @@ namespace AppV5Builder
                 package.Sources.AddNewConfiguration(userConfigName, Gridmetric.LibV.PackageFiles.DynamicConfigurationFileType.UserConfig);
             }
 
-            string dCN = string.Format("{0}_DeploymentConfig", packageName);
-            if (package.Sources.DynamicConfigurations.FirstOrDefault(dc => dCN.Equals(dc.Name, StringComparison.OrdinalIgnoreCase)) == null)
+            string deploymentName = string.Format("{0}_DeploymentConfig", packageName);
+            if (package.Sources.DynamicConfigurations.FirstOrDefault(dc => deploymentName.Equals(dc.Name, StringComparison.OrdinalIgnoreCase)) == null)
             {
-                package.Sources.AddNewConfiguration(dCN, Gridmetric.LibV.PackageFiles.DynamicConfigurationFileType.DeploymentConfig);
+                package.Sources.AddNewConfiguration(deploymentName, Gridmetric.LibV.PackageFiles.DynamicConfigurationFileType.DeploymentConfig);
             }
-            deploymentConfigName = dCN;
+            deploymentConfigName = deploymentName;
             return userConfigName;
         }
 
@@ -229,7 +229,7 @@ namespace AppV5Builder
         void IncrementPackageVersion()
         {
             if (package == null)
-                throw new InvalidEnumArgumentException(String.Format("AppVPackage package is null"));
+                throw new InvalidEnumArgumentException("AppVPackage package is null");
 
             if (File.Exists(Path.Combine(DestinationPackagePath, packageName + ".appv")))
             {
@@ -247,13 +247,12 @@ namespace AppV5Builder
             if (String.IsNullOrEmpty(originalPath) || String.IsNullOrEmpty(packageName))
                 throw new InvalidEnumArgumentException();
 
-            var dirInfo = new ZlpFileInfo(originalPath);
-            string templateName = packageName;
+            var originalFileInfo = new ZlpFileInfo(originalPath);
             string resultName = "";
             for (int i = 1; i < 1000; ++i)
             {
-                resultName = templateName + "_" + i + ".appv";
-                var fileInfo = new ZlpFileInfo(dirInfo.DirectoryName + "\\" + resultName);
+                resultName = packageName + "_" + i + ".appv";
+                var fileInfo = new ZlpFileInfo(originalFileInfo.DirectoryName + "\\" + resultName);
                 if (!fileInfo.Exists)
                     break;
             }
@@ -269,7 +268,7 @@ namespace AppV5Builder
             }
         }
 
-        private void ProgressCallback(Gridmetric.LibV.AppVPackageSavePhase loadPhase, int progress)
+        private void ProgressCallback(Gridmetric.LibV.AppVPackageSavePhase savePhase, int progress)
         {
         }
     }
