@@ -11,13 +11,11 @@ namespace AppV5Builder
         private readonly ProgressMessageType messageType;
 
         /// <summary>
-        /// Chains to the two-argument constructor, so the message type is Info; the message is then
-        /// set again to the same value.
+        /// Chains to the two-argument constructor, so the message type is Info.
         /// </summary>
         public ConversionProgressEventArgs(string conversionProgressMessage)
             : this(conversionProgressMessage, ProgressMessageType.Info)
         {
-            this.conversionProgressMessage = conversionProgressMessage;
         }
         /// <summary>
         /// Message text and type are fixed at construction and cannot change afterwards, so a
