@@ -231,9 +231,10 @@ namespace AppV5Builder
             if (package == null)
                 throw new InvalidEnumArgumentException("AppVPackage package is null");
 
-            if (File.Exists(Path.Combine(DestinationPackagePath, packageName + ".appv")))
+            string packagePath = Path.Combine(DestinationPackagePath, packageName + ".appv");
+            if (File.Exists(packagePath))
             {
-                package.Sources.PackageFile.FileName = GetIncrementalFileName(Path.Combine(DestinationPackagePath, packageName + ".appv"), packageName);
+                package.Sources.PackageFile.FileName = GetIncrementalFileName(packagePath, packageName);
             }
         }
 
